@@ -1,0 +1,6 @@
+using System.ServiceProcess;
+using WinUsbSharp;
+
+namespace LibGX
+{
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace LibGX2
+{
+    public class GXDeserialisationException : Exception
+    {
+        public GXDeserialisationException()
+        { }
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Threading;
+using System.ServiceProcess;
+using System.Windows.Forms;
+
+using LibGX;
+
+namespace GX_Firmware_Upgrade
+{
+	static class Program
+	{
+		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		[STAThread]
+		static void Main()
+		{
+			try
+			{
+				bool p = false;
+				ServiceController service;
+				try
+				{
+					service = new ServiceController("DriverCore");
+					if (service.Status == ServiceControllerStatus.Running)
+					{
+						service.Stop();
+						p = true;
+					}
+				}
+				catch { }
+
+				Mutex MutexObj = new Mutex(true, "WinUsbSharpReleaseAllDevices");
+				Thread.Sleep(750);
+
+				Application.EnableVisualStyles();
+				Application.SetCompatibleTextRenderingDefault(false);
+				Application.Run(new Form1());
+
+				MutexObj.Close();
+
+				try
+				{
+					service = new ServiceController("DriverCore");
+					if (p)
+					{
+						service.Start();
+					}
+				}
+				catch { }
+
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(ex.ToString(), "Fatal Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+
+
+		}
+	}
+}

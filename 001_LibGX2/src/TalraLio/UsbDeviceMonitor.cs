@@ -1,0 +1,8 @@
+using System;
+
+namespace GarleVio.Tools
+{
+    public delegate void DeviceEventDelegate(String devicePath);
+    
+
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+
+namespace GarleVio.Tools
+{
+    class UsbDeviceMonitorWindow : System.Windows.Forms.NativeWindow
+    {
+        UsbDeviceMonitor _Parent;
+        public UsbDeviceMonitorWindow(UsbDeviceMonitor parent)
+        {
+            _Parent = parent;
+        }
+
+        protected override void WndProc(ref Message m)
+        {            
+            if (m.Msg == (int)Native.WindowMessages.WM_DEVICECHANGE)
+            {
+                Native.DEV_BROADCAST_DEVICEINTERFACE intf;
+                if (m.WParam == (IntPtr)Native.DBT.DBT_DEVICEARRIVAL)
+                {
+                    intf = (Native.DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(Native.DEV_BROADCAST_DEVICEINTERFACE));
+                    _Parent.FireDeviceAdd(intf.DevicePath);
+                }
+                if (m.WParam == (IntPtr)Native.DBT.DBT_DEVICEREMOVECOMPLETE)
+                {
+                    intf = (Native.DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(Native.DEV_BROADCAST_DEVICEINTERFACE));
+                    _Parent.FireDeviceRemove(intf.DevicePath);
+                }
+
+                
+            }
+
+            if (m.Msg == (int)Native.WindowMessages.WM_QUERYENDSESSION)
+                m.Result = new IntPtr(1);
+        }
+    }
+}
