@@ -143,7 +143,11 @@ namespace LibGX
         {
             OK = 0,
             Failed = 1,
-            DeviceRemoved = 2
+            DeviceRemoved = 2,
+            ProtocolExceptionFail = 3,
+            FirmwareMissing = 4,
+            TimeOutDevice = 5,
+            TimeoutCommand = 6
         };
         public UploadResult FwUploadFirmware(byte[] Firmwaree, bool encrypted)
         {
