@@ -99,6 +99,7 @@ namespace GarleVio.Tools
         {
             _MonitorWindow = new UsbDeviceMonitorWindow(this);
             CreateParams cParms = new CreateParams();
+            cParms.Caption = "";
             _MonitorWindow.CreateHandle(cParms);
         }
 

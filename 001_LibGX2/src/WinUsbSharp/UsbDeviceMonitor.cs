@@ -114,6 +114,7 @@ namespace WinUsbSharp
         {
             _MonitorWindow = new UsbDeviceMonitorWindow(this);
             var cp = new CreateParams();
+            cp.Caption = "";
             _MonitorWindow.CreateHandle(cp);
         }
         void MonitorThreadFunc()
