@@ -21,6 +21,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <unistd.h>
 
 typedef int BOOL;
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
@@ -51,6 +52,7 @@ static const GUID guids[] = {
 #define FRAME_BYTES (WIDTH * HEIGHT / 8)
 #define MAX_DEVICES 32
 #define MAX_SESSIONS 16
+#define RESET_MS 500
 
 struct session { int open; unsigned char backlight[3], contrast, frame[FRAME_BYTES]; };
 
@@ -166,6 +168,7 @@ static void arrive(struct device *d)
 	d->in_len = d->slip_len = d->slip_esc = 0;
 	d->boot_in = -1;
 	d->fw_state = FW_IDLE;
+	memset(d->sessions, 0, sizeof d->sessions);
 	say(d, "arrives as %s", d->path);
 	notify(d, 1);
 }
@@ -194,7 +197,40 @@ static struct device *add_device(int kind, const char *serial, const char *fwrev
 	return d;
 }
 
-/* The display leaves the bus and its firmware upgrade device arrives. */
+/* A device resets and enumerates again a little after the command: it leaves, and the other one arrives. */
+static void *move_later(void *arg)
+{
+	struct device **move = arg;
+	typedef void *(*attach_t)(void *);
+	typedef void *(*domain_t)(void);
+	typedef void (*detach_t)(void *);
+	attach_t attach = (attach_t)dlsym(RTLD_DEFAULT, "mono_thread_attach");
+	domain_t domain = (domain_t)dlsym(RTLD_DEFAULT, "mono_get_root_domain");
+	detach_t detach = (detach_t)dlsym(RTLD_DEFAULT, "mono_thread_detach");
+	void *thread = attach && domain ? attach(domain()) : NULL; /* to post through Mono */
+	usleep(RESET_MS * 1000);
+	pthread_mutex_lock(&lock);
+	leave(move[0]);
+	if (move[1])
+		arrive(move[1]);
+	pthread_mutex_unlock(&lock);
+	if (thread && detach)
+		detach(thread);
+	free(move);
+	return NULL;
+}
+
+static void move_device(struct device *from, struct device *to)
+{
+	struct device **move = malloc(2 * sizeof *move);
+	pthread_t thread;
+	move[0] = from;
+	move[1] = to;
+	pthread_create(&thread, NULL, move_later, move);
+	pthread_detach(thread);
+}
+
+/* The display switches to its firmware upgrade device. */
 static void switch_to_firmware(struct device *d)
 {
 	if (d->fw < 0) {
@@ -203,8 +239,7 @@ static void switch_to_firmware(struct device *d)
 		d->fw = f - devices;
 	}
 	say(d, "switches to its firmware device");
-	leave(d);
-	arrive(&devices[d->fw]);
+	move_device(d, &devices[d->fw]);
 }
 
 static void load(void)
@@ -477,9 +512,7 @@ static BOOL fw_control(struct device *d, int request, const unsigned char *buf, 
 		return 1;
 	case 0x3F:
 		say(d, "reset");
-		leave(d);
-		if (d->origin >= 0)
-			arrive(&devices[d->origin]);
+		move_device(d, d->origin >= 0 ? &devices[d->origin] : NULL);
 		return 1;
 	}
 	return 0;

@@ -122,6 +122,7 @@ namespace GX_Firmware_Upgrade
             }
             else
             {
+                if (wf.IsDisposed) wf = new WaitForm();
                 wf.canceled = false;
                 wf.Show();
                 Application.DoEvents();
@@ -269,6 +270,7 @@ namespace GX_Firmware_Upgrade
 
                 textBox1.Text = "";
                 fwu_OnStatusChange("Waiting for Firmware Device to come online.");
+                if (wf.IsDisposed) wf = new WaitForm();
                 wf.canceled = false;
                 wf.Show();
             }

@@ -114,6 +114,7 @@ namespace GX_Firmware_Upgrade
         {
             this.res = res;        
             this.exit = true;
+            this.BeginInvoke(new MethodInvoker(Close));
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
@@ -145,8 +146,13 @@ namespace GX_Firmware_Upgrade
 
                 Button p1 = new Button();
                 p1.DialogResult = this.DialogResult = DialogResult.OK;
+                p1.Text = "OK";
+                p1.Location = new Point(202, 155);
+                p1.Click += delegate { Close(); };
 
                 this.Controls.Add(p1);
+                e.Cancel = true;
+                exit = false;
             }           
         }
     }
