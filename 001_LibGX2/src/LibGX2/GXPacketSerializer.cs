@@ -166,13 +166,14 @@ namespace LibGX2
                 {
                     if (data.Length < tIndex + 2) return null;
 
-                    Result.DataChecksum = BitTools.ArrayToUInt16(data, tIndex);
+                    Result.HeaderChecksum = BitTools.ArrayToUInt16(data, tIndex);
                     tIndex += 2;
                 }
 
-                if ((data[1] & HeaderChecksumBit) == HeaderChecksumBit)
+                if ((data[1] & DataChecksumBit) == DataChecksumBit)
                 {
                     PreModifier = 2;
+                    Result.DataChecksum = BitTools.ArrayToUInt16(data, data.Length - 2);
                 }
             }
 
@@ -183,21 +184,6 @@ namespace LibGX2
                     throw new GXDeserialisationException();
 
             }
-            #endregion
-
-            #region HeaderCRCTest
-
-            if ((data[0] & ContinueBit) == ContinueBit)
-            {
-                if ((data[1] & HeaderChecksumBit) == HeaderChecksumBit)
-                {
-                    if (data.Length < tIndex + 2) return null;
-
-                    Result.HeaderChecksum = BitTools.ArrayToUInt16(data, tIndex);
-                    tIndex += 2;
-                }
-            }
-
             #endregion
 
             #region Data

@@ -241,7 +241,7 @@ namespace GarleVio.Tools
                 {
                     _MonitorThread.Abort();
                 }
-                _MonitorWindow.DestroyHandle();
+                _MonitorWindow.ReleaseHandle();
             }
         }
 

@@ -258,7 +258,7 @@ namespace WinUsbSharp
                 {
                     _MonitorThread.Abort();
                 }
-                _MonitorWindow.DestroyHandle();
+                _MonitorWindow.ReleaseHandle();
             }
         }
         #endregion
