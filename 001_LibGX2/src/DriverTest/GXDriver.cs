@@ -127,6 +127,7 @@ namespace DriverTest
         /// </summary>
         public GXDriver(string DevicePath)
         {
+            _DevicePath = DevicePath;
             _Handle = GarleVio.Tools.Native.CreateFile(DevicePath,
                 GarleVio.Tools.Native.EFileAccess.GenericRead | GarleVio.Tools.Native.EFileAccess.GenericWrite,
                     GarleVio.Tools.Native.EFileShare.All,
