@@ -78,6 +78,18 @@ namespace GX_Firmware_Upgrade.Tests
             Assert.Equal(4096, display.GetBootScreen().Length);
             Assert.Equal("GX3-0003", ((GX3Display)display).Serial);
             Assert.Equal("GX 240x64 FW:1.00 Serial:GX3-0003", display.ToString());
+
+            var driver = new DriverTest.GXDriver(StandIn.Path(StandIn.GX3));
+            driver.Close();
+            Assert.Equal("GX3-0003", driver.GetSerial());
+
+            display.SwitchToFirmwareDevice();
+            using (var device = StandIn.Open(StandIn.FWU))
+            {
+                Assert.Equal("GX 240x64 FW: Serial:", display.ToString());
+                new GXFWDevice(device).ResetDevice();
+            }
+            StandIn.WaitForReturn(StandIn.GX3);
         }
 
         [Fact]

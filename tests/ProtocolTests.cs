@@ -17,7 +17,7 @@ namespace GX_Firmware_Upgrade.Tests
 
         static ECResponse Echo(GXPacket request)
         {
-            return new ECResponse { EndPoint = request.EndPoint, Command = request.Command, TransactionID = request.TransactionID, Data = request.Data };
+            return new ECResponse { EndPoint = request.EndPoint, Command = request.Command, TransactionID = request.TransactionID, Value = BitTools.ArrayToUInt32(request.Data, 0) };
         }
 
         [Fact]
@@ -29,6 +29,7 @@ namespace GX_Firmware_Upgrade.Tests
             var disconnected = new ManualResetEventSlim();
             manager.SubscribeToEvent((ushort)eEndpoints.GX, (ushort)eGXCommands.EC, (packet, m) => m.WritePacket(Echo(packet)));
             manager.OnDisconnect += (s, e) => disconnected.Set();
+            manager.Name = "GX2 reader";
             manager.Start();
 
             var ec = new EC(0xDEADBEEF) { TransactionID = 0x1234 };
@@ -41,6 +42,8 @@ namespace GX_Firmware_Upgrade.Tests
 
             pipe.Dispose();
             Assert.True(disconnected.Wait(5000));
+
+            new GxProtocolManager(new MemoryStream()).Stop();
         }
 
         [Fact]
@@ -72,6 +75,16 @@ namespace GX_Firmware_Upgrade.Tests
 
             var back = new SlipStream(new MemoryStream(raw.ToArray()));
             Assert.Equal(new[] { 0xC0, 0xDB, 0x41, -2, -1 }, Enumerable.Range(0, 5).Select(i => back.ReadByte()).ToArray());
+
+            // The parent's first read of 4096 bytes ends on an escape byte; Read stops at each frame end, then at the end of data.
+            byte[] frames = Enumerable.Repeat((byte)0x41, 4095).Concat(new byte[] { 0xDB, 0xDC, 0xC0, 0x42 }).ToArray();
+            var reader = new SlipStream(new MemoryStream(frames));
+            byte[] buffer = new byte[5000];
+            Assert.Equal(4096, reader.Read(buffer, 0, buffer.Length));
+            Assert.Equal(0xC0, buffer[4095]);
+            Assert.Equal(1, reader.Read(buffer, 0, buffer.Length));
+            Assert.Equal(0x42, buffer[0]);
+            Assert.Equal(0, reader.Read(buffer, 0, buffer.Length));
         }
 
         [Fact]
@@ -118,6 +131,16 @@ namespace GX_Firmware_Upgrade.Tests
             byte[] badData = (byte[])bytes.Clone();
             badData[bytes.Length - 3] ^= 0xFF;
             Assert.Throws<GXDeserialisationException>(() => _Serializer.Deserialize(badData));
+        }
+
+        [Fact]
+        public void SerializerCarriesDataOver64KAndRefusesDataShorterThanItsLength()
+        {
+            var frame = new FP(Enumerable.Range(0, 70000).Select(i => (byte)i).ToArray());
+            byte[] bytes = _Serializer.Serialize(frame);
+            Assert.Equal(frame.Data, _Serializer.Deserialize(bytes).Data);
+
+            Assert.Null(_Serializer.Deserialize(bytes.Take(bytes.Length - 1).ToArray()));
         }
 
         static GXPacket WithData(params byte[] data)

@@ -35,19 +35,24 @@ namespace GX_Firmware_Upgrade
 
 				Application.EnableVisualStyles();
 				Application.SetCompatibleTextRenderingDefault(false);
-				Application.Run(new Form1());
-
-				MutexObj.Close();
-
 				try
 				{
-					service = new ServiceController("DriverCore");
-					if (p)
-					{
-						service.Start();
-					}
+					Application.Run(new Form1());
 				}
-				catch { }
+				finally
+				{
+					MutexObj.Close();
+
+					try
+					{
+						service = new ServiceController("DriverCore");
+						if (p)
+						{
+							service.Start();
+						}
+					}
+					catch { }
+				}
 
 			}
 			catch (Exception ex)

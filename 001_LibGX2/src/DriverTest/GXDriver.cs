@@ -150,9 +150,9 @@ namespace DriverTest
 
         private void EnsureOpen()
         {
-            if (_Handle.IsInvalid)
+            if (_Handle.IsInvalid || _Handle.IsClosed)
             {
-                while (_Handle.IsInvalid)
+                while (_Handle.IsInvalid || _Handle.IsClosed)
                 {
                     _Handle = GarleVio.Tools.Native.CreateFile(_DevicePath,
                         GarleVio.Tools.Native.EFileAccess.GenericRead |
@@ -194,7 +194,7 @@ namespace DriverTest
                             outbuf, outbuf.Length,
                             ref output, null);
 
-            return outbuf[0];
+            return result ? outbuf[0] : -1;
         }
 
         public void SetIRState(int state)
@@ -240,6 +240,8 @@ namespace DriverTest
                             outputBuffer, outputBuffer.Length,
                             ref writeBytes, null);
 
+            if (!result || writeBytes < 2)
+                return null;
             return System.Text.Encoding.Unicode.GetString(outputBuffer, 2, writeBytes - 2);
         }
         public string GetSerial()
@@ -255,6 +257,8 @@ namespace DriverTest
                             outputBuffer, outputBuffer.Length,
                             ref writeBytes, null);
 
+            if (!result || writeBytes < 2)
+                return null;
             return System.Text.Encoding.Unicode.GetString(outputBuffer, 2, writeBytes - 2);
         }
 

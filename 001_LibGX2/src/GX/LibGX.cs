@@ -24,11 +24,23 @@ namespace LibGX
             _prot = new GXProtocol(_UsbStream);
             FlushDevice();
             SyncDevice();
+            ReadProps();
         }
 
         private void DummyRead()
         {
             _prot.ReadPacket();
+        }
+
+        private void ReadProps()
+        {
+            LibGX2.Endpoints.FB.GM gm = new LibGX2.Endpoints.FB.GM();
+            _prot.WritePacket(gm);
+            GXPacket packet = _prot.ReadPacket();
+            LibGX2.Endpoints.FB.GMResponse response = new LibGX2.Endpoints.FB.GMResponse(packet);
+
+            _Width = Int32.Parse(response.Fields["W"]);
+            _Height = Int32.Parse(response.Fields["H"]);
         }
 
         private void FlushDevice()

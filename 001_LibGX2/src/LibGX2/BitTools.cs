@@ -41,7 +41,7 @@ namespace LibGX2
             }
             // pad out any empty space on the last line
             i = Data.Length % 16;
-            for (; i < 16; i++)
+            for (; i % 16 != 0; i++)
             {
                 Console.Write("   ");
             }
@@ -248,7 +248,7 @@ namespace LibGX2
             List<UInt16> l_values = new List<UInt16>();
             foreach (System.Reflection.FieldInfo field in enumType.GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public))
             {
-                int value = (int)field.GetRawConstantValue();
+                int value = Convert.ToInt32(field.GetRawConstantValue());
                 l_values.Add((UInt16)value);
             }
             return l_values.ToArray();

@@ -48,7 +48,7 @@ namespace LibGX2
                 _Data = value;
                 if (_Data != null)
                 {
-                    _DataLength = (ushort)(_Data.Length);
+                    _DataLength = (uint)(_Data.Length);
                 }
             }
         }

@@ -202,6 +202,8 @@ namespace LibGX2
 
                     }
                 }
+                else
+                    return null;
             }
 
             #endregion

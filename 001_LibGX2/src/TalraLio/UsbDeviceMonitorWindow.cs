@@ -33,6 +33,8 @@ namespace GarleVio.Tools
 
             if (m.Msg == (int)Native.WindowMessages.WM_QUERYENDSESSION)
                 m.Result = new IntPtr(1);
+            else
+                base.WndProc(ref m);
         }
     }
 }

@@ -196,16 +196,16 @@ namespace WinUsbSharp
 		#region Dispose And Close
 		public void Close()
 		{
+			if (this._WinUsbHandle != IntPtr.Zero)
+			{
+				Native.WinUsb_Free(this._WinUsbHandle);
+				this._WinUsbHandle = IntPtr.Zero;
+			}
 			if (this._FileHandle != null)
 			{
 				if (!_FileHandle.IsClosed)
 					this._FileHandle.Close();
 				this._FileHandle = null;
-			}
-			if (this._WinUsbHandle != IntPtr.Zero)
-			{
-				Native.WinUsb_Free(this._WinUsbHandle);
-				this._WinUsbHandle = IntPtr.Zero;
 			}
 		}
 

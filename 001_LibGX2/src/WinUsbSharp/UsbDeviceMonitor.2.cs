@@ -76,17 +76,14 @@ namespace GarleVio.Tools
         internal void FireDeviceRemove(string DevicePath)
         {
             DeviceEventDelegate evh = OnDeviceRemove;
-            if (evh != null)
+            Console.WriteLine("R:{0}", DevicePath);
+            foreach (string path in _Devices)
             {
-                Console.WriteLine("R:{0}", DevicePath);
-                foreach (string path in _Devices)
+                if (path.ToLower() == DevicePath.ToLower())
                 {
-                    if (path.ToLower() == DevicePath.ToLower())
-                    {
-                        evh(path);
-                        _Devices.Remove(path);
-                        break;
-                    }
+                    if (evh != null) evh(path);
+                    _Devices.Remove(path);
+                    break;
                 }
             }
         }
@@ -129,7 +126,6 @@ namespace GarleVio.Tools
             _hDevNotification = Native.RegisterDeviceNotification(_MonitorWindow.Handle,
                                                                   ref filter,
                                                                   0);
-            _Running = true;
 
             while (_Running)
             {
@@ -228,6 +224,7 @@ namespace GarleVio.Tools
         public void Start()
         {
             _MonitorThread = new Thread(new ThreadStart(this.MonitorThreadFunc));            
+            _Running = true;
             _MonitorThread.Start();
         }
 
@@ -236,11 +233,11 @@ namespace GarleVio.Tools
             if (_Running)
             {
                 _Running = false;
-                Native.UnregisterDeviceNotification(_hDevNotification);
                 if (!_MonitorThread.Join(1000))
                 {
                     _MonitorThread.Abort();
                 }
+                Native.UnregisterDeviceNotification(_hDevNotification);
                 _MonitorWindow.ReleaseHandle();
             }
         }

@@ -73,19 +73,16 @@ namespace WinUsbSharp
         internal void FireDeviceRemove(string DevicePath)
         {
             DeviceEventDelegate lDeviceRemove = OnDeviceRemove;
-            if (lDeviceRemove != null)
+            Console.WriteLine("R:{0}", DevicePath);
+            foreach (var item in _Devices)
             {
-                Console.WriteLine("R:{0}", DevicePath);
-                foreach (var item in _Devices)
+                Console.WriteLine("D:{0}", item.DevicePath);
+                if (item.DevicePath.ToLower() == DevicePath.ToLower())
                 {
-                    Console.WriteLine("D:{0}", item.DevicePath);
-                    if (item.DevicePath.ToLower() == DevicePath.ToLower())
-                    {
-                        lDeviceRemove(item);
-                        _Devices.Remove(item);
-                        item.Close();
-                        break;
-                    }
+                    if (lDeviceRemove != null) lDeviceRemove(item);
+                    _Devices.Remove(item);
+                    item.Close();
+                    break;
                 }
             }
             StringDeviceEventDelegate l2 = OnStringDeviceRemove;
@@ -135,7 +132,6 @@ namespace WinUsbSharp
             }
 
             _hDevNotification = Native.RegisterDeviceNotification(_MonitorWindow.Handle, ref lFilter, 0);
-            _Running = true;
             while (_Running)
             {
                 Application.DoEvents();
@@ -246,6 +242,7 @@ namespace WinUsbSharp
         public void Start()
         {
             _MonitorThread = new Thread(MonitorThreadFunc);
+            _Running = true;
             _MonitorThread.Start();
         }
         public void Stop()
@@ -253,11 +250,11 @@ namespace WinUsbSharp
             if (_Running)
             {
                 _Running = false;
-                Native.UnregisterDeviceNotification(_hDevNotification);
                 if (!_MonitorThread.Join(1000))
                 {
                     _MonitorThread.Abort();
                 }
+                Native.UnregisterDeviceNotification(_hDevNotification);
                 _MonitorWindow.ReleaseHandle();
             }
         }

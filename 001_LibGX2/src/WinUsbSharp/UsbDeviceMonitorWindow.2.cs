@@ -34,6 +34,8 @@ namespace WinUsbSharp
 
             if (m.Msg == (int)Native.WindowMessages.WM_QUERYENDSESSION)
                 m.Result = new IntPtr(1);
+            else
+                base.WndProc(ref m);
         }
     }
 }

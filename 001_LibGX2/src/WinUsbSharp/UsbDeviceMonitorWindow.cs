@@ -30,15 +30,16 @@ namespace GarleVio.Tools
                 Console.WriteLine("Device Changed! {0}", m.WParam);
 
                 Native.DEV_BROADCAST_DEVICEINTERFACE info;
-                info = (Native.DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(Native.DEV_BROADCAST_DEVICEINTERFACE));
 
                 switch ((Native.DeviceChangeEvent)m.WParam.ToInt32())
                 {
                     case Native.DeviceChangeEvent.DBT_DEVICEARRIVAL:
+                        info = (Native.DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(Native.DEV_BROADCAST_DEVICEINTERFACE));
                         if (_Monitor != null) _Monitor.FireDeviceAdd(info.dbcc_name);
                         if (_mon != null) _mon.FireStringDeviceAdd(info.dbcc_name);
                         break;
                     case Native.DeviceChangeEvent.DBT_DEVICEREMOVECOMPLETE:
+                        info = (Native.DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(Native.DEV_BROADCAST_DEVICEINTERFACE));
                         if (_Monitor != null) _Monitor.FireDeviceRemove(info.dbcc_name);
                         if (_mon != null) _mon.FireStringDeviceRemove(info.dbcc_name);
                         break;

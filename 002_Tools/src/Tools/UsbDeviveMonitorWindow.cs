@@ -39,6 +39,7 @@ namespace GarleVio.Tools
                 m.Result = (IntPtr)1;
                 return;
             }
+            base.WndProc(ref m);
         }
     }
 }

@@ -15,6 +15,7 @@ namespace LibGX2.Endpoints.FB
         {
             packet.CheckID((ushort)eEndpoints.FB, (ushort)eFBCommand.FP);
             packet.Copy(this);
+            _Frame = Data;
         }
 
         public override void PrepareData()

@@ -47,7 +47,10 @@ namespace LibGX2.Endpoints.GX
                 throw new GXDeserialisationException();
         }
 
-
+        public override void PrepareData()
+        {
+            Data = BitTools.UInt32ToArray(_Value);
+        }
     }
     public class DVResponse : GXPacket
     {

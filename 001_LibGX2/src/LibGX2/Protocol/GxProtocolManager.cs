@@ -38,24 +38,29 @@ namespace LibGX2
 		public void SubscribeToEvent(UInt16 endPoint, UInt16 command, PacketHandler handler)
 		{
 			UInt32 index = ((uint)((uint)endPoint << 16)) | command;
-			if (_Subscriptions.ContainsKey(index))
+			lock (_Subscriptions)
 			{
-				_Subscriptions[index] += handler;
-			}
-			else
-			{
-				_Subscriptions[index] = handler;
+				if (_Subscriptions.ContainsKey(index))
+				{
+					_Subscriptions[index] += handler;
+				}
+				else
+				{
+					_Subscriptions[index] = handler;
+				}
 			}
 		}
 
 		public GxProtocolManager(GXProtocol protocol)
 		{
 			this._Protocol = protocol;
+			this._ReaderThread = new Thread(ReaderThread);
 		}
 
 		public GxProtocolManager(Stream stream)
 		{
 			this._Protocol = new GXProtocol(stream);
+			this._ReaderThread = new Thread(ReaderThread);
 		}
 
 		private bool CheckSubScription(GXPacket packet)
@@ -64,10 +69,13 @@ namespace LibGX2
 			if (packet.EndPoint != null && packet.Command != null)
 			{
 				index = (uint)((uint)packet.EndPoint << 16) | (uint)packet.Command;
-				if (_Subscriptions.ContainsKey(index))
+				lock (_Subscriptions)
 				{
-					_Subscriptions[index](packet, this);
-					return true;
+					if (_Subscriptions.ContainsKey(index))
+					{
+						_Subscriptions[index](packet, this);
+						return true;
+					}
 				}
 			}
 			return false;
@@ -106,14 +114,13 @@ namespace LibGX2
 
 		public void Start()
 		{
-			this._ReaderThread = new Thread(ReaderThread);
 			this._ReaderThread.Start();
 		}
 
 		public void Stop()
 		{
 			this._Running = false;
-			if (!this._ReaderThread.Join(2500))
+			if (this._ReaderThread.IsAlive && !this._ReaderThread.Join(2500))
 				this._ReaderThread.Abort();
 		}
 

@@ -44,9 +44,9 @@ namespace LibGX2
 							StuffByte(-2);
 							break;
 						case ESC:
-							byte b = buf[lp + 1];
+							int b = (lp + 1 < e) ? buf[lp + 1] : this._ParentStream.ReadByte();
 							lp++;
-							c = b;
+							c = (byte)b;
 							switch (c)
 							{
 								case ESC_ESC:
@@ -157,7 +157,13 @@ namespace LibGX2
 		{
 			for (int lp = 0; lp < count; lp++)
 			{
-				buffer[lp + offset] = (byte)ReadByte();
+				int value = ReadByte();
+				if (value == -1 || (value == -2 && lp > 0))
+					return lp;
+				if (value == -2)
+					lp--;
+				else
+					buffer[lp + offset] = (byte)value;
 			}
 			return count;
 		}

@@ -188,17 +188,17 @@ namespace WinUsbSharp
 
         public void Close()
         {
-            // Close file and WinUSB handle if they were opened
+            // Free the WinUSB handle, then close the file, if they were opened
+            if (_WinUsbHandle != IntPtr.Zero)
+            {
+                Native.WinUsb_Free(_WinUsbHandle);
+                _WinUsbHandle = IntPtr.Zero;
+            }
             if (_FileHandle != null)
             {
                 if (!_FileHandle.IsClosed)
                     _FileHandle.Close();
                 _FileHandle = null;
-            }
-            if (_WinUsbHandle != IntPtr.Zero)
-            {
-                Native.WinUsb_Free(_WinUsbHandle);
-                _WinUsbHandle = IntPtr.Zero;
             }
         }
 

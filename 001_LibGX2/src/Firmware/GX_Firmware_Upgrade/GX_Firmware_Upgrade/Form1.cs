@@ -258,6 +258,7 @@ namespace GX_Firmware_Upgrade
             _MonitorGX2.Stop();
             _MonitorGX.Stop();
             _MonitorFW.Stop();
+            base.OnClosed(e);
         }
 
         private void button1_Click(object sender, EventArgs e)

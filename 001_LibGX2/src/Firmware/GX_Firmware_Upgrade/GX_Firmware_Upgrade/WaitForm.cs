@@ -74,6 +74,13 @@ namespace GX_Firmware_Upgrade
 
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+                components.Dispose();
+            base.Dispose(disposing);
+        }
+
         protected override void OnLostFocus(EventArgs e)
         {
             this.Show();
