@@ -1,6 +1,0 @@
-using System.ServiceProcess;
-using WinUsbSharp;
-
-namespace LibGX
-{
-}
