@@ -38,7 +38,7 @@ namespace GXDefaults
 
         public override string ToString()
         {
-            return string.Format("GX {0}x{1} FW:{2} Serial:{3}", 240, 64, _Driver.GetFWrev(), _Driver.GetSerial());
+            return string.Format("GX {0}x{1} FW:{2} Serial:{3}", Width, Height, _Driver.GetFWrev(), _Driver.GetSerial());
         }
 
         public void SetBacklight(byte r, byte g, byte b)

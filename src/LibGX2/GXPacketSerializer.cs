@@ -221,7 +221,7 @@ namespace LibGX2
 
             if(Result != null)
                 if (Result.Command != null && Result.EndPoint != null)
-                    if (Result.EndPoint == 0x4758)
+                    if (Result.EndPoint == (ushort)eEndpoints.GX)
                         return GxEndPointCaster(Result);
 
             return Result;
@@ -231,11 +231,11 @@ namespace LibGX2
         {
             switch (Result.Command)
             {
-                case 0x4946:
+                case (ushort)eGXCommands.IF:
                     return new IF(Result);
-                case 0x454C:
+                case (ushort)eGXCommands.EL:
                     return new EL(Result);
-                case 0x4456:
+                case (ushort)eGXCommands.DV:
                     return new DV(Result);
             }
 

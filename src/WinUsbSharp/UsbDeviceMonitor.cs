@@ -123,7 +123,7 @@ namespace WinUsbSharp
             Native.NotificationFilter lFilter = new Native.NotificationFilter();
             lFilter.dbcc_size = (uint)Marshal.SizeOf(typeof(Native.NotificationFilter));
             lFilter.dbcc_classguid = _GuidToMonitor;
-            lFilter.dbcc_devicetype = 5; // 5= DBT_DEVTYP_DEVICEINTERFACE;
+            lFilter.dbcc_devicetype = Native.DBT_DEVTYP_DEVICEINTERFACE;
 
 
             foreach (var item in ListDevices(_GuidToMonitor))
@@ -191,7 +191,7 @@ namespace WinUsbSharp
                     Native.DigcFlags.DIGCF_DEVICEINTERFACE |
                     Native.DigcFlags.DIGCF_PRESENT);
 
-            if (lDeviceInfoSet != (IntPtr)(-1))
+            if (lDeviceInfoSet != (IntPtr)Native.INVALID_HANDLE_VALUE)
             {
                 uint lIndex = 0;
 

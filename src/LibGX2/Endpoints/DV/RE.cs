@@ -4,8 +4,8 @@ namespace LibGX2.Endpoints.DV
 	{
 		public RE()
 		{
-			this.EndPoint = 0x4456;
-			this.Command = 0x5245;
+			this.EndPoint = (ushort)eEndpoints.DV;
+			this.Command = (ushort)eDVCommand.RE;
 		}
 	}
 }

@@ -4,8 +4,8 @@ namespace LibGX2.Endpoints.DV
     {
         public XX()
         {
-            EndPoint = (ushort)0x4456;
-            Command = (ushort)0x5858;
+            EndPoint = (ushort)eEndpoints.DV;
+            Command = (ushort)eDVCommand.XX;
         }
     }
 }

@@ -4,8 +4,8 @@ namespace LibGX2.Endpoints.FB
 	{
 		public FG()
 		{
-			this.EndPoint = 0x4642;
-			this.Command = 0x4647;
+			this.EndPoint = (ushort)eEndpoints.FB;
+			this.Command = (ushort)eFBCommand.FG;
 		}
 	}
 }

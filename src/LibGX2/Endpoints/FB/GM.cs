@@ -4,8 +4,8 @@ namespace LibGX2.Endpoints.FB
     {
         public  GM()
         {
-            EndPoint = 0x4642;
-            Command = 0x474D;
+            EndPoint = (ushort)eEndpoints.FB;
+            Command = (ushort)eFBCommand.GM;
         }
     }
 }

@@ -105,13 +105,13 @@ namespace LibGX2.Endpoints
         {
             public EL()
             {
-                EndPoint = 0x4758;
-                Command = 0x454c;
+                EndPoint = (ushort)eEndpoints.GX;
+                Command = (ushort)eGXCommands.EL;
             }
 
             public EL(GXPacket packet)
             {
-                packet.CheckID(0x4758, 0x454c);
+                packet.CheckID((ushort)eEndpoints.GX, (ushort)eGXCommands.EL);
                 packet.Copy(this);
             }
         }
