@@ -17,7 +17,7 @@ namespace GX_Firmware_Upgrade
 		{
 			try
 			{
-				bool p = false;
+				bool serviceStopped = false;
 				ServiceController service;
 				try
 				{
@@ -25,7 +25,7 @@ namespace GX_Firmware_Upgrade
 					if (service.Status == ServiceControllerStatus.Running)
 					{
 						service.Stop();
-						p = true;
+						serviceStopped = true;
 					}
 				}
 				catch { }
@@ -46,7 +46,7 @@ namespace GX_Firmware_Upgrade
 					try
 					{
 						service = new ServiceController("DriverCore");
-						if (p)
+						if (serviceStopped)
 						{
 							service.Start();
 						}

@@ -151,13 +151,13 @@ namespace GX_Firmware_Upgrade
                         break;
                 }
 
-                Button p1 = new Button();
-                p1.DialogResult = this.DialogResult = DialogResult.OK;
-                p1.Text = "OK";
-                p1.Location = new Point(202, 155);
-                p1.Click += delegate { Close(); };
+                Button okButton = new Button();
+                okButton.DialogResult = this.DialogResult = DialogResult.OK;
+                okButton.Text = "OK";
+                okButton.Location = new Point(202, 155);
+                okButton.Click += delegate { Close(); };
 
-                this.Controls.Add(p1);
+                this.Controls.Add(okButton);
                 e.Cancel = true;
                 exit = false;
             }           

@@ -149,7 +149,7 @@ namespace LibGX
             TimeOutDevice = 5,
             TimeoutCommand = 6
         };
-        public UploadResult FwUploadFirmware(byte[] Firmwaree, bool encrypted)
+        public UploadResult FwUploadFirmware(byte[] FirmwareBlob, bool encrypted)
         {
             
             Status = "Starting Upload";
@@ -157,9 +157,9 @@ namespace LibGX
             byte[] Firmware;
 
             if (encrypted)
-                Firmware = UnpackFirmware(Firmwaree);
+                Firmware = UnpackFirmware(FirmwareBlob);
             else
-                Firmware = Firmwaree;           
+                Firmware = FirmwareBlob;           
 
 
             BitConverter.GetBytes((UInt32)Firmware.Length).CopyTo(Buffer, 12);
@@ -167,7 +167,7 @@ namespace LibGX
 
 
             if (encrypted)
-                Array.Copy(Firmwaree, Firmwaree.Length - 4, Buffer, 16, 4); //Copy CRC
+                Array.Copy(FirmwareBlob, FirmwareBlob.Length - 4, Buffer, 16, 4); //Copy CRC
             else
                 BitConverter.GetBytes((UInt32)crc32.Calc_Crc(Firmware,32,Firmware.Length)).CopyTo(Buffer, 16);
 

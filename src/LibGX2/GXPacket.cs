@@ -63,7 +63,7 @@ namespace LibGX2
         public bool WantHeaderCRC = false;
         public bool WantDataCRC = false;
         #endregion
-        #region Contstruction
+        #region Construction
         public GXPacket()
         {
 

@@ -279,8 +279,8 @@ namespace LibGX2
 
             if (data.WantHeaderCRC)
             {
-                var R = Result.ToArray();
-                data.HeaderChecksum = CalcCrc(R, 0, R.Length);
+                var header = Result.ToArray();
+                data.HeaderChecksum = CalcCrc(header, 0, header.Length);
             }
 
             Result.AddRange(BitTools.UInt16ToArray(data.HeaderChecksum));

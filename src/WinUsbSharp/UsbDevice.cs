@@ -42,51 +42,51 @@ namespace WinUsbSharp
 			this._DeviceInterfaceGUID = deviceInterfaceGUID;
 		}
 		#endregion
-		#region Privated Methods
+		#region Private Methods
 		private bool ReadDeviceDescriptor()
 		{
 			UInt32 LengthTransfered;
-			IntPtr pSomething = Marshal.AllocHGlobal(1024);
+			IntPtr deviceDescriptorBuffer = Marshal.AllocHGlobal(1024);
 			bool retVal = false;
 			if (Native.WinUsb_GetDescriptor(_WinUsbHandle,
 											Native.UsbDescriptorType.DESC_DEVICE,
 											0,
 											0,
-											pSomething,
+											deviceDescriptorBuffer,
 											1024,
 											out LengthTransfered))
 			{
-				this._DeviceDescriptor = (UsbDeviceDescriptor)Marshal.PtrToStructure(pSomething, typeof(UsbDeviceDescriptor));
+				this._DeviceDescriptor = (UsbDeviceDescriptor)Marshal.PtrToStructure(deviceDescriptorBuffer, typeof(UsbDeviceDescriptor));
 				retVal = true;
 			}
-			Marshal.FreeHGlobal(pSomething);
+			Marshal.FreeHGlobal(deviceDescriptorBuffer);
 			return retVal;
 		}
 
 		private bool ReadConfigurationDescriptor()
 		{
 			UInt32 LengthTransfered;
-			IntPtr pSomething = Marshal.AllocHGlobal(1024);
+			IntPtr configurationDescriptorBuffer = Marshal.AllocHGlobal(1024);
 			bool retVal = false;
 			if (Native.WinUsb_GetDescriptor(_WinUsbHandle,
 											Native.UsbDescriptorType.DESC_CONFIGURATION,
 											0,
 											0,
-											pSomething,
+											configurationDescriptorBuffer,
 											1024,
 											out LengthTransfered))
 			{
-				this._ConfigurationDescriptor = (Native.UsbConfigurationDescriptor)Marshal.PtrToStructure(pSomething, typeof(Native.UsbConfigurationDescriptor));
+				this._ConfigurationDescriptor = (Native.UsbConfigurationDescriptor)Marshal.PtrToStructure(configurationDescriptorBuffer, typeof(Native.UsbConfigurationDescriptor));
 				retVal = true;
 			}
-			Marshal.FreeHGlobal(pSomething);
+			Marshal.FreeHGlobal(configurationDescriptorBuffer);
 			return retVal;
 		}
 
 		private bool ReadInterfaces()
 		{
 			UInt32 LengthTransfered;
-			IntPtr pSomething = Marshal.AllocHGlobal(1024);
+			IntPtr interfaceDescriptorBuffer = Marshal.AllocHGlobal(1024);
 			bool retVal = false;
 			for (int lp = 0; lp < _ConfigurationDescriptor.bNumInterfaces; lp++)
 			{
@@ -97,27 +97,27 @@ namespace WinUsbSharp
 					_Interfaces.Add(new UsbInterface(this, i));
 				}
 			}
-			Marshal.FreeHGlobal(pSomething);
+			Marshal.FreeHGlobal(interfaceDescriptorBuffer);
 			return retVal;
 		}
 
 		internal string ReadStringDescriptor(byte index)
 		{
 			UInt32 LengthTransfered;
-			IntPtr pSomething = Marshal.AllocHGlobal(1024);
+			IntPtr stringDescriptorBuffer = Marshal.AllocHGlobal(1024);
 			string retVal = String.Empty;
 			if (Native.WinUsb_GetDescriptor(_WinUsbHandle,
 											Native.UsbDescriptorType.DESC_STRING,
 											index,
 											0,
-											pSomething,
+											stringDescriptorBuffer,
 											1024,
 											out LengthTransfered))
 			{
-				byte Length = Marshal.ReadByte(pSomething);
-				retVal = Marshal.PtrToStringUni((IntPtr)pSomething + 2, (Length - 2) / 2);
+				byte Length = Marshal.ReadByte(stringDescriptorBuffer);
+				retVal = Marshal.PtrToStringUni((IntPtr)stringDescriptorBuffer + 2, (Length - 2) / 2);
 			}
-			Marshal.FreeHGlobal(pSomething);
+			Marshal.FreeHGlobal(stringDescriptorBuffer);
 			return retVal;
 		}
 
@@ -134,7 +134,7 @@ namespace WinUsbSharp
 			return Open(this._DevicePath);
 		}
 		#endregion
-		#region Provoked Methods
+		#region Public Methods
 		public bool Open(IntPtr WinUSbHandle)
 		{
 			_WinUsbHandle = WinUSbHandle;

@@ -37,8 +37,8 @@ namespace WinUsbSharp
                         if (lDeviceAdd != null) lDeviceAdd(lNewDevice);
                     } else
                     {
-                        StringDeviceEventDelegate l2 = OnStringDeviceAdd;
-                        if (l2 != null) l2(DevicePath);
+                        StringDeviceEventDelegate lStringDeviceAdd = OnStringDeviceAdd;
+                        if (lStringDeviceAdd != null) lStringDeviceAdd(DevicePath);
                     }
                 } else
                 {
@@ -85,10 +85,10 @@ namespace WinUsbSharp
                     break;
                 }
             }
-            StringDeviceEventDelegate l2 = OnStringDeviceRemove;
-            if (l2 != null)
+            StringDeviceEventDelegate lStringDeviceRemove = OnStringDeviceRemove;
+            if (lStringDeviceRemove != null)
             {
-                l2(DevicePath);
+                lStringDeviceRemove(DevicePath);
             }
         }
 

@@ -30,7 +30,7 @@ namespace GarleVio.Tools
         }
         #endregion
 
-        #region Custom Event Thingy
+        #region Events
 
         public event DeviceEventDelegate OnDeviceAdd;
         public event DeviceEventDelegate OnDeviceRemove;
@@ -102,7 +102,7 @@ namespace GarleVio.Tools
 
         #endregion
 
-        #region Ctor / Public Mathods
+        #region Constructor / Public Methods
 
         public UsbDeviceMonitor(Guid deviceInterfaceClass)
         {

@@ -15,7 +15,7 @@ namespace LibGX2
 
 		private Dictionary<UInt32, PacketHandler> _Subscriptions = new Dictionary<UInt32, PacketHandler>();
 
-		private void FireOnFireOnReceive(GXPacket packet)
+		private void FireOnReceive(GXPacket packet)
 		{
 			PacketHandler handler = this.OnReceive;
 			if (handler != null)
@@ -63,7 +63,7 @@ namespace LibGX2
 			this._ReaderThread = new Thread(ReaderThread);
 		}
 
-		private bool CheckSubScription(GXPacket packet)
+		private bool CheckSubscription(GXPacket packet)
 		{
 			UInt32 index;
 			if (packet.EndPoint != null && packet.Command != null)
@@ -89,7 +89,7 @@ namespace LibGX2
 				GXPacket p = this._Protocol.ReadPacket();
 				if (p != null)
 				{
-					if (!CheckSubScription(p))
+					if (!CheckSubscription(p))
 					{
 						ProcessMessage(p);	
 					}
@@ -131,7 +131,7 @@ namespace LibGX2
 
 		protected virtual void ProcessMessage(GXPacket packet)
 		{
-			FireOnFireOnReceive(packet);
+			FireOnReceive(packet);
 		}
 
 	}
