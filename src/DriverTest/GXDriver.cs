@@ -177,7 +177,7 @@ namespace DriverTest
             EnsureOpen();
             int bytesOut = 0;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_START_FWU,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_START_FWU,
                             null, 0,
                             null, 0,
                             ref bytesOut, null);
@@ -203,7 +203,7 @@ namespace DriverTest
             int output = 0;
             byte[] buffer = new byte[1] { (byte)state };
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SET_IR_STATE,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SET_IR_STATE,
                             buffer, buffer.Length,
                             null, 0,
                             ref output, null);
@@ -222,7 +222,7 @@ namespace DriverTest
             inputBuffer[1] = (byte)g;
             inputBuffer[2] = (byte)b;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_RAW_SET_BACKLIGHT,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_RAW_SET_BACKLIGHT,
                             inputBuffer, inputBuffer.Length,
                             null, 0,
                             ref output, null);
@@ -275,7 +275,7 @@ namespace DriverTest
             inputBuffer[5] = (byte)g;
             inputBuffer[6] = (byte)b;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SESSION_SET_BACKLIGHT,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SESSION_SET_BACKLIGHT,
                             inputBuffer, inputBuffer.Length,
                             null, 0,
                             ref output, null);
@@ -289,7 +289,7 @@ namespace DriverTest
             byte[] outputBuffer = new byte[3];
             int output = 0;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_GET_DEFAULT_BACKLIGHT,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_GET_DEFAULT_BACKLIGHT,
                             inputBuffer, inputBuffer.Length,
                             outputBuffer, outputBuffer.Length,
                             ref output, null);
@@ -311,7 +311,7 @@ namespace DriverTest
             inputBuffer[1] = g;
             inputBuffer[2] = b;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SET_DEFAULT_BACKLIGHT,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SET_DEFAULT_BACKLIGHT,
                             inputBuffer, inputBuffer.Length,
                             outputBuffer, outputBuffer.Length,
                             ref output, null);
@@ -328,7 +328,7 @@ namespace DriverTest
             System.Array.Copy(Frame, 0,
                 inputBuffer, 8, Frame.Length);
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SESSION_PUT_FRAME,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SESSION_PUT_FRAME,
                             inputBuffer, inputBuffer.Length,
                             null, 0,
                             ref output, null);
@@ -345,10 +345,7 @@ namespace DriverTest
                             outputBuffer, outputBuffer.Length,
                             ref outputBytes, null) && outputBytes == 4)
             {
-
-
-                int ret = BitConverter.ToInt32(outputBuffer, 0);
-                return (ret != 0);
+                return BitConverter.ToInt32(outputBuffer, 0) != 0;
             }
             return false;
         }
@@ -360,7 +357,7 @@ namespace DriverTest
             byte[] data = new byte[4096];
             int outputBytes = 0;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_RAW_GET_SPLASH,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_RAW_GET_SPLASH,
                             inputBuffer, inputBuffer.Length,
                             data, data.Length,
                             ref outputBytes, null);
@@ -380,8 +377,7 @@ namespace DriverTest
                             outputBuffer, outputBuffer.Length,
                             ref outputBytes, null) && outputBytes == 4)
             {
-                int ret = BitConverter.ToInt32(outputBuffer, 0);
-                return ret;
+                return BitConverter.ToInt32(outputBuffer, 0);
             }
             return -1;
 
@@ -399,7 +395,7 @@ namespace DriverTest
             System.Array.Copy(tmp, inputBuffer, 4);
             inputBuffer[4] = contrast;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SESSION_SET_CONTRAST,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SESSION_SET_CONTRAST,
                             inputBuffer, inputBuffer.Length,
                             null, 0,
                             ref output, null);
@@ -414,7 +410,7 @@ namespace DriverTest
 
             inputBuffer[0] = contrast;
 
-            bool result = GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SET_DEFAULT_CONTRAST,
+            GarleVio.Tools.Native.DeviceIoControl(_Handle, IOCTL_SET_DEFAULT_CONTRAST,
                             inputBuffer, inputBuffer.Length,
                             null, 0,
                             ref output, null);

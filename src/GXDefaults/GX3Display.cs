@@ -15,7 +15,7 @@ namespace GXDefaults
 
         private string   _DevicePath;
 
-        public bool IRState { get { return (_Driver.GetIRState() == 1) ? true : false; } }
+        public bool IRState { get { return _Driver.GetIRState() == 1; } }
         public string DevicePath { get { return _DevicePath; } }
 
         public string Serial
@@ -43,12 +43,12 @@ namespace GXDefaults
 
         public void SetBacklight(byte r, byte g, byte b)
         {
-            _Driver.SetBackLight(_Session, (int)r, (int)g, (int)b);
+            _Driver.SetBackLight(_Session, r, g, b);
         }
 
         public void SetBacklight(byte r, byte g, byte b, bool perm)
         {
-            _Driver.SetBackLight(_Session, (int)r, (int)g, (int)b);
+            _Driver.SetBackLight(_Session, r, g, b);
             if (perm)
             {
                 _Driver.SetDefaultBackLight(r, g, b);

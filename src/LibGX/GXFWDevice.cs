@@ -36,16 +36,13 @@ namespace LibGX
         public void ResetDevice()
         {
             byte[] d = new byte[1];
-            byte[] sd = new byte[]{0x40, 0x3F, 0x00, 0x00, 0x00, 0x00, 0x01, 0x00 }; 
-            uint ntrans = 0;
-            uint len = 1;
 
             WinUsb_Setup_Packet pkt = new WinUsb_Setup_Packet();
             pkt.RequestType = 0x40;
             pkt.Request = 0x3F;
             pkt.Length = 1;            
 
-            int te = _Device.ControlTransfer(pkt, d);
+            _Device.ControlTransfer(pkt, d);
 
         }
 
@@ -75,7 +72,6 @@ namespace LibGX
         int ReadBulkin()
         {
             byte[] Buffer = new byte[64];
-            uint Transferred = 0;
 
             int te = _PipeIn.Read(Buffer, 64, 300000);
 
@@ -90,10 +86,6 @@ namespace LibGX
         public bool FwUploadBootScreen(byte[] Screen)
         {
             byte[] Buffer = new byte[64];
-            byte[] setupdata = new byte[] { 0x40, 0x40, 0x00, 0x00, 0x00, 0x00, 0x40, 0x00 };
-            uint bytesrequested = 64;
-            uint ntrans = 0;
-            uint len = 64;
 
             Status = "Setting up transfer";
             WinUsb_Setup_Packet pkt = new WinUsb_Setup_Packet();
@@ -163,13 +155,12 @@ namespace LibGX
 
 
             BitConverter.GetBytes((UInt32)Firmware.Length).CopyTo(Buffer, 12);
-            UInt32 crc = 0;
 
 
             if (encrypted)
                 Array.Copy(FirmwareBlob, FirmwareBlob.Length - 4, Buffer, 16, 4); //Copy CRC
             else
-                BitConverter.GetBytes((UInt32)crc32.Calc_Crc(Firmware,32,Firmware.Length)).CopyTo(Buffer, 16);
+                BitConverter.GetBytes(crc32.Calc_Crc(Firmware,32,Firmware.Length)).CopyTo(Buffer, 16);
 
             if (encrypted)
                 BitConverter.GetBytes(1).CopyTo(Buffer, 20);
@@ -177,11 +168,6 @@ namespace LibGX
                 BitConverter.GetBytes(0).CopyTo(Buffer, 20);
 
             BitConverter.GetBytes(crc32.Calc_Crc(Buffer, 60)).CopyTo(Buffer, 60);
-
-            byte[] setupdata = new byte[] { 0x40, 0x10, 0x00, 0x00, 0x00, 0x00, 0x40, 0x00 };
-            uint bytesrequested = 64;
-            uint ntrans = 0;
-            uint len = 64;
 
             Status = "Setting up transfer";
             WinUsb_Setup_Packet pkt = new WinUsb_Setup_Packet();
@@ -236,7 +222,7 @@ namespace LibGX
             } while (sent > 0);
 
             Status = "Reading back result";
-            int res = (int)ReadBulkin();
+            int res = ReadBulkin();
             switch (res)
             {
                 case (int)'u': Status = "CRC Mismatch, upload failed"; return UploadResult.Failed;

@@ -14,15 +14,12 @@ namespace LibGX
 
 		public void SwitchToFirmwareDevice()
 		{
-			byte[] Buffer = { (byte)0 };
-			byte[] SetupPacket = { 0x40, 0x18, 0, 0, 0x00, 0x00, 0x01, 0x00 };
+			byte[] Buffer = { 0 };
 
 			WinUsbSharp.WinUsb_Setup_Packet Packet = new WinUsbSharp.WinUsb_Setup_Packet();
-			Packet.RequestType = (byte)0x40;
+			Packet.RequestType = 0x40;
 			Packet.Request = 0x18;
 			Packet.Length = 1;
-			uint BytesWritten;
-			uint BytesRead;
 
 			_Device.ControlTransfer(Packet, Buffer);
 
@@ -46,8 +43,6 @@ namespace LibGX
 
 		private void FlushDevice()
 		{
-			uint BytesWritten = 0;
-			uint BytesRead = 0;
 			byte[] Data = new byte[65536];
 			this._PipeOut.Write(Data);
 			do { } while (_PipeIn.Read(Data, 1, 100) > 0);
@@ -76,14 +71,11 @@ namespace LibGX
 			Data[3] = g;
 			Data[4] = b;
 			if (perm) Data[5] = 1; else Data[5] = 0;
-			uint BytesWritten = 0;
 			this._PipeOut.Write(Data);
 		}
 
 		public byte GetContrast()
 		{
-			uint BytesWritten = 0;
-			uint BytesRead = 0;
 			byte[] Data = new byte[2];
 			byte[] rxData = new byte[64];
 			Data[0] = 0x07;
@@ -96,8 +88,6 @@ namespace LibGX
 		public int GetBacklight()
 		{
 
-			uint BytesWritten = 0;
-			uint BytesRead = 0;
 			byte[] Data = new byte[2];
 			byte[] rxData = new byte[64];
 			Data[0] = 0x06;
@@ -140,7 +130,6 @@ namespace LibGX
 					buffer[1 + i] |= (byte)(1 << (7 - v));
 			}
 			buffer[0] = 0x01;
-			uint BytesWritten = 0;
 			this._PipeOut.Write(buffer, 1921);
 		}
 
@@ -155,7 +144,6 @@ namespace LibGX
 			buffer[0] = 0x03;
 			buffer[1] = c;
 			buffer[2] = (byte)(save ? 0x01 : 0x00);
-			uint BytesWritten = 0;
 			this._PipeOut.Write(buffer, 3);
 		}
 		#endregion
@@ -166,7 +154,6 @@ namespace LibGX
 			byte[] Data = new byte[32];
 
 			Command[0] = 0x04;
-			uint BytesWritten = 0;
 			this._PipeOut.Write(Command, 1);
 			this._PipeIn.Read(Data, 32, 1000);
 			return new LcdProps(Data);

@@ -198,8 +198,7 @@ namespace LibGX2
         /// <returns></returns>
         internal static UInt16 ArrayToUInt16(byte[] array, int index)
         {
-            UInt16 val = (UInt16)ReadAndShift(array, index, 2);
-            return val;
+            return (UInt16)ReadAndShift(array, index, 2);
         }
 
         /// <summary>
@@ -210,8 +209,7 @@ namespace LibGX2
         /// <returns></returns>
         internal static UInt64 ArrayToUInt64(byte[] array, int index)
         {
-            UInt64 val = (UInt64)ReadAndShift(array, index, 8);
-            return val;
+            return (UInt64)ReadAndShift(array, index, 8);
         }
 
         /// <summary>
@@ -222,8 +220,7 @@ namespace LibGX2
         /// <returns></returns>
         internal static UInt32 ArrayToUInt32(byte[] array, int index)
         {
-            UInt32 val = (UInt32)ReadAndShift(array, index, 4);
-            return val;
+            return (UInt32)ReadAndShift(array, index, 4);
         }
 
         /// <summary>
@@ -234,8 +231,7 @@ namespace LibGX2
         /// <returns></returns>
         internal static Byte ArrayToByte(byte[] array, int index)
         {
-            Byte val = array[index];
-            return val;
+            return array[index];
         }
 
         /// <summary>

@@ -300,8 +300,7 @@ namespace LibGX2
 
             Result.AddRange(BitTools.UInt16ToArray(data.DataChecksum));
 
-            var rr = Result.ToArray();
-            return rr;
+            return Result.ToArray();
         }
 
         private byte PacketToHeader1(GXPacket packet)

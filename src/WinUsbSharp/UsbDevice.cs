@@ -85,8 +85,6 @@ namespace WinUsbSharp
 
 		private bool ReadInterfaces()
 		{
-			UInt32 LengthTransfered;
-			IntPtr interfaceDescriptorBuffer = Marshal.AllocHGlobal(1024);
 			bool retVal = false;
 			for (int lp = 0; lp < _ConfigurationDescriptor.bNumInterfaces; lp++)
 			{
@@ -97,7 +95,6 @@ namespace WinUsbSharp
 					_Interfaces.Add(new UsbInterface(this, i));
 				}
 			}
-			Marshal.FreeHGlobal(interfaceDescriptorBuffer);
 			return retVal;
 		}
 
@@ -115,7 +112,7 @@ namespace WinUsbSharp
 											out LengthTransfered))
 			{
 				byte Length = Marshal.ReadByte(stringDescriptorBuffer);
-				retVal = Marshal.PtrToStringUni((IntPtr)stringDescriptorBuffer + 2, (Length - 2) / 2);
+				retVal = Marshal.PtrToStringUni(stringDescriptorBuffer + 2, (Length - 2) / 2);
 			}
 			Marshal.FreeHGlobal(stringDescriptorBuffer);
 			return retVal;

@@ -40,15 +40,14 @@ namespace GarleVio.Tools
             DeviceEventDelegate evh = OnDeviceAdd;
             if (evh != null)
             {
-                string PathBlah = DevicePath;
                 if (!_Suspended)
                 {
-                    _Devices.Add(PathBlah);
-                    evh(PathBlah);
+                    _Devices.Add(DevicePath);
+                    evh(DevicePath);
                 }
                 else
                 {
-                    _Devices.Add(PathBlah);              
+                    _Devices.Add(DevicePath);              
                 }
 
             }

@@ -42,18 +42,10 @@ namespace LibGX2
         public GXPacket ReadPacket()
         {
 
-            bool CanRead = _Stream.CanRead;
-            bool foundEOP = true;
-
             byte[] Buf = new byte[51200];
-            List<byte> d = new List<byte>(20480);
-            List<int> Timeouts = new List<int>();
 
             int n;
 
-            System.Diagnostics.Stopwatch timeoutTest = new System.Diagnostics.Stopwatch();
-
-            timeoutTest.Start();
             int ptr = 0;
             bool overflow = false;
             do
@@ -84,8 +76,7 @@ namespace LibGX2
              
             if (Data.Length > 0)
             {
-                GXPacket p =_Serializer.Deserialize(Data);
-                return p;
+                return _Serializer.Deserialize(Data);
             }
             return null;
         }

@@ -37,7 +37,7 @@ namespace LibGX2
 
 		public void SubscribeToEvent(UInt16 endPoint, UInt16 command, PacketHandler handler)
 		{
-			UInt32 index = ((uint)((uint)endPoint << 16)) | command;
+			UInt32 index = ((uint)endPoint << 16) | command;
 			lock (_Subscriptions)
 			{
 				if (_Subscriptions.ContainsKey(index))
@@ -68,7 +68,7 @@ namespace LibGX2
 			UInt32 index;
 			if (packet.EndPoint != null && packet.Command != null)
 			{
-				index = (uint)((uint)packet.EndPoint << 16) | (uint)packet.Command;
+				index = ((uint)packet.EndPoint << 16) | (uint)packet.Command;
 				lock (_Subscriptions)
 				{
 					if (_Subscriptions.ContainsKey(index))

@@ -53,7 +53,7 @@ namespace LibGX2.Endpoints
                     OutData.AddRange(BitTools.UInt16ToArray(EndpointID));
                     OutData.AddRange(BitTools.UInt16ToArray(Version));
                     OutData.AddRange(nameBytes);
-                    OutData.Add((byte)0);
+                    OutData.Add(0);
 
                     return OutData.ToArray();
                 }
